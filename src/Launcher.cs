@@ -1,4 +1,5 @@
 using System;
+using EltevelStudioOnboardingLauncher;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;

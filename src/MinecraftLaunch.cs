@@ -245,7 +245,7 @@ internal sealed class MinecraftLaunch
         content = Setting(content, "QuitAfterGameStop", "true");
         if (jnAccount)
         {
-            content = Setting(content, "MSAClientIDOverride", "YOUR_MSA_CLIENT_ID");
+            content = Setting(content, "MSAClientIDOverride", MinecraftSignIn.ClientId);
         }
         if (folder != null)
         {

@@ -1,4 +1,5 @@
 using System;
+using EltevelStudioOnboardingLauncher;
 using System.IO;
 using System.Net.Http;
 using System.Threading;
