@@ -23,12 +23,12 @@ internal sealed class PrismLaunchProgress
         internal int? Percent { get; private set; }
     }
 
-    private static readonly string[][] Stages =
+    private static readonly Tuple<Regex, Update>[] Stages =
     {
-        new[] { "Loading \\d+ mods", "Minecraft가 모드를 불러오고 있어요.", "25" },
-        new[] { "Setting user: ", "Microsoft 계정으로 로그인하고 있어요.", "50" },
-        new[] { "Backend library: ", "게임 화면을 준비하고 있어요.", "75" },
-        new[] { "Sound engine started", "Minecraft를 시작했어요.", "100" }
+        Tuple.Create(new Regex("Loading \\d+ mods"), new Update("Minecraft가 모드를 불러오고 있어요.", 25)),
+        Tuple.Create(new Regex("Setting user: "), new Update("Microsoft 계정으로 로그인하고 있어요.", 50)),
+        Tuple.Create(new Regex("Backend library: "), new Update("게임 화면을 준비하고 있어요.", 75)),
+        Tuple.Create(new Regex("Sound engine started"), new Update("Minecraft를 시작했어요.", 100))
     };
     private readonly string prism;
     private readonly string latestLog;
@@ -86,9 +86,9 @@ internal sealed class PrismLaunchProgress
                     {
                         for (int next = Stages.Length - 1; next > stage; next--)
                         {
-                            if (!Regex.IsMatch(line, Stages[next][0])) continue;
+                            if (!Stages[next].Item1.IsMatch(line)) continue;
                             stage = next;
-                            progress.Report(new Update(Stages[stage][1], int.Parse(Stages[stage][2])));
+                            progress.Report(Stages[stage].Item2);
                             break;
                         }
                         if (stage == Stages.Length - 1) return;
