@@ -22,9 +22,9 @@ internal static class GameAccount
             Dictionary<string, object> account = item as Dictionary<string, object>;
             if (account == null) continue;
             object profile, name, active;
-            if (!account.TryGetValue("profile", out profile) || !(profile is Dictionary<string, object>)
-                || !((Dictionary<string, object>)profile).TryGetValue("name", out name)
-                || string.IsNullOrEmpty(name as string)) continue;
+            account.TryGetValue("profile", out profile);
+            Dictionary<string, object> fields = profile as Dictionary<string, object>;
+            if (fields == null || !fields.TryGetValue("name", out name) || string.IsNullOrEmpty(name as string)) continue;
             if (account.TryGetValue("active", out active) && true.Equals(active)) return (string)name;
             if (first == null) first = (string)name;
         }
