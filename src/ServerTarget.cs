@@ -81,7 +81,8 @@ sealed class ServerTarget {
             } catch (Exception error) {
                 if (!(error is IOException) && !(error is SocketException) &&
                     !(error is InvalidOperationException) && !(error is OperationCanceledException) &&
-                    !(error is SerializationException) && !(error is ArgumentException)) throw;
+                    !(error is SerializationException) && !(error is ArgumentException) &&
+                    !(error is InvalidDataException)) throw;
                 token.ThrowIfCancellationRequested();
                 return null;
             }
