@@ -1,7 +1,6 @@
 using System;
 using EltevelStudioOnboardingLauncher;
 using System.IO;
-using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
