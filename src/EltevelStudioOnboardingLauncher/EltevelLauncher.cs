@@ -13,9 +13,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 
 namespace EltevelStudioOnboardingLauncher {
-internal sealed class SignInException : Exception {
-    internal SignInException(string message) : base(message) { }
-}
 internal sealed class LauncherUpdater : IDisposable {
     internal const string InstallOption = "--install-launcher-update";
     private readonly Uri metadata;
