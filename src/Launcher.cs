@@ -20,7 +20,7 @@ internal static class Launcher {
             Environment.ExitCode = PrismDesktop.RunJava(args);
             return;
         }
-        if (args.Length >= 1 && args[0] == "--install-launcher-update") {
+        if (args.Length >= 1 && args[0] == LauncherUpdater.InstallOption) {
             LauncherUpdater.Install(args);
             return;
         }

@@ -79,7 +79,7 @@ internal sealed class MicrosoftLoginView {
                     return;
                 }
                 string destination = uri.GetLeftPart(UriPartial.Path);
-                if (destination != "https://login.microsoftonline.com/common/oauth2/nativeclient") return;
+                if (destination != MinecraftSignIn.Redirect) return;
                 args.Cancel = true;
                 scene.Dispatcher.BeginInvoke((Action)(async () => {
                     if (view != current) return;

@@ -16,7 +16,7 @@ internal sealed class MinecraftLaunch
 {
     private const string PrismVersion = "11.1.1";
     private const string PrismSha = "ab35a770fb06d89d2ccc098079db5db329fb4e68f42b72babd8b095efde3d2d7";
-    private const string ArchiveUrl = "https://github.com/PrismLauncher/PrismLauncher/releases/download/11.1.1/PrismLauncher-Windows-MSVC-Portable-11.1.1.zip";
+    private const string ArchiveUrl = "https://github.com/PrismLauncher/PrismLauncher/releases/download/" + PrismVersion + "/PrismLauncher-Windows-MSVC-Portable-" + PrismVersion + ".zip";
     private static readonly UTF8Encoding Utf8 = new UTF8Encoding(false);
     private readonly string home;
     private string LegacyDataDirectory { get { return Path.Combine(home, "prism-data"); } }
@@ -134,7 +134,7 @@ internal sealed class MinecraftLaunch
                     ReleaseStore.AtomicWrite(target2, output => input.CopyTo(output));
                 }
             }
-            if (release.Server == "test")
+            if (release.Server == ReleaseStore.Server)
             {
                 await TestClientPack.Apply(minecraft, prismProgress, token).ConfigureAwait(false);
             }

@@ -56,7 +56,7 @@ internal sealed class MinecraftSignIn
             http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             progress("Microsoft 계정을 확인하고 있어요.");
             long microsoftIssuedAt = Now();
-            Dictionary<string, object> microsoft = await Send(http, "https://login.microsoftonline.com/consumers/oauth2/v2.0/token", new FormUrlEncodedContent(new Dictionary<string, string> {
+            Dictionary<string, object> microsoft = await Send(http, OAuth + "token", new FormUrlEncodedContent(new Dictionary<string, string> {
                 { "client_id", ClientId }, { "scope", Scope }, { "grant_type", "authorization_code" }, { "redirect_uri", replyAddress }, { "code", code }, { "code_verifier", verifier }
             }), "Microsoft 계정 확인", token);
             string microsoftToken = Required(microsoft, "access_token"), refreshToken = Required(microsoft, "refresh_token");
@@ -72,14 +72,14 @@ internal sealed class MinecraftSignIn
             string userHash = Required(Items(Object(xsts, "DisplayClaims"), "xui").First(), "uhs");
             progress("Minecraft에 CALSAVO 런처의 API 권한을 확인하고 있어요.");
             long minecraftIssuedAt = Now();
-            Dictionary<string, object> minecraft = await Send(http, "https://api.minecraftservices.com/authentication/login_with_xbox", Json(new { identityToken = "XBL3.0 x=" + userHash + ";" + minecraftXboxToken }), "Minecraft 인증", token, appRegistration: true);
+            Dictionary<string, object> minecraft = await Send(http, Minecraft + "/authentication/login_with_xbox", Json(new { identityToken = "XBL3.0 x=" + userHash + ";" + minecraftXboxToken }), "Minecraft 인증", token, appRegistration: true);
             string accessToken = Required(minecraft, "access_token");
             progress("Minecraft Java 이용 권한과 프로필을 확인하고 있어요.");
-            Dictionary<string, object> entitlements = await Send(http, "https://api.minecraftservices.com/entitlements/license?requestId=" + Guid.NewGuid(), null, "Minecraft Java 이용 권한 확인", token, accessToken);
+            Dictionary<string, object> entitlements = await Send(http, Minecraft + "/entitlements/license?requestId=" + Guid.NewGuid(), null, "Minecraft Java 이용 권한 확인", token, accessToken);
             string[] names = Items(entitlements, "items").Select(item => Optional(item, "name")).ToArray();
             bool owned = names.Contains("product_minecraft");
             if (!owned && !names.Contains("game_minecraft")) throw new SignInException("이 계정의 Minecraft Java Edition 이용 권한을 찾지 못했어요.");
-            Dictionary<string, object> profile = await Send(http, "https://api.minecraftservices.com/minecraft/profile", null, "Minecraft 프로필 확인", token, accessToken);
+            Dictionary<string, object> profile = await Send(http, Minecraft + "/minecraft/profile", null, "Minecraft 프로필 확인", token, accessToken);
             string id = Required(profile, "id"), name = Required(profile, "name");
             if (!Regex.IsMatch(id, @"\A[0-9a-fA-F]{32}\z") || !Regex.IsMatch(name, @"\A[A-Za-z0-9_]{1,16}\z")) throw new SignInException("Minecraft 프로필 응답을 확인할 수 없어요.");
             return new Dictionary<string, object> {

@@ -325,7 +325,7 @@ internal sealed class UpdateControls
 
     private bool IsCompatible()
     {
-        return status != null && status.Version != null && status.Version.Protocol == 774;
+        return status != null && status.Version != null && status.Version.Protocol == ServerTarget.Protocol;
     }
 
     private async Task Play()
