@@ -90,8 +90,8 @@ internal static class Launcher {
                     operatorHost = target.ReadLine();
                     panelPort = int.Parse(target.ReadLine(), CultureInfo.InvariantCulture);
                 }
-                ServerTarget target2 = new ServerTarget(operatorHost, panelPort);
-                new UpdateControls(window, new Uri(url, UriKind.Absolute), target2.ForOperatorHost());
+                new UpdateControls(window, new Uri(url, UriKind.Absolute),
+                    new ServerTarget(operatorHost, panelPort).ForOperatorHost());
             }
         }
         application.Run(window);

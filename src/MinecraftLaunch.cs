@@ -116,22 +116,22 @@ internal sealed class MinecraftLaunch
             {
                 token.ThrowIfCancellationRequested();
                 string source = Path.Combine(installedMods, mod.Name);
-                string target2 = Path.Combine(mods, mod.Name);
+                string destination = Path.Combine(mods, mod.Name);
                 using (FileStream input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     if (input.Length != mod.Size || ReleaseStore.Hash(input) != mod.Sha256)
                     {
                         throw new InvalidDataException("설치한 모드가 손상됐어요. " + mod.Name);
                     }
-                    if (File.Exists(target2))
+                    if (File.Exists(destination))
                     {
-                        using (FileStream existing = File.OpenRead(target2))
+                        using (FileStream existing = File.OpenRead(destination))
                         {
                             if (existing.Length == mod.Size && ReleaseStore.Hash(existing) == mod.Sha256) continue;
                         }
                     }
                     input.Position = 0;
-                    ReleaseStore.AtomicWrite(target2, output => input.CopyTo(output));
+                    ReleaseStore.AtomicWrite(destination, output => input.CopyTo(output));
                 }
             }
             if (release.Server == ReleaseStore.Server)
