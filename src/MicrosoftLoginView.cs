@@ -13,10 +13,10 @@ internal sealed class MicrosoftLoginView {
     private static bool loaderConfigured;
     private readonly FrameworkElement accountScene;
     private readonly FrameworkElement scene;
-    private readonly System.Windows.Controls.Decorator host;
+    private readonly Decorator host;
     private readonly TextBlock placeholder;
     private readonly TextBlock status;
-    private readonly System.Windows.Controls.Button back;
+    private readonly Button back;
     private readonly Action<Dictionary<string, object>> saveAccount;
     private readonly Action accountConnected;
     private Task<CoreWebView2Environment> environment;
@@ -30,10 +30,10 @@ internal sealed class MicrosoftLoginView {
         this.accountConnected = accountConnected;
         this.accountScene = accountScene;
         scene = (FrameworkElement)window.FindName("MicrosoftLoginScene");
-        host = (System.Windows.Controls.Decorator)window.FindName("MicrosoftLoginHost");
+        host = (Decorator)window.FindName("MicrosoftLoginHost");
         placeholder = (TextBlock)window.FindName("MicrosoftLoginPlaceholder");
         status = (TextBlock)window.FindName("MicrosoftLoginStatus");
-        back = (System.Windows.Controls.Button)window.FindName("CloseMicrosoftLogin");
+        back = (Button)window.FindName("CloseMicrosoftLogin");
         back.Click += (sender, args) => Close(true);
     }
 

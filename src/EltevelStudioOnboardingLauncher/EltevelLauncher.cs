@@ -108,7 +108,7 @@ internal sealed class LauncherUpdater : IDisposable {
             }
             TryDelete(backup);
         } catch (Exception ex) {
-            System.Windows.MessageBox.Show("런처 업데이트를 적용하지 못했어요.\n" + ex.GetBaseException().Message, "TALVOVO", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Exclamation);
+            MessageBox.Show("런처 업데이트를 적용하지 못했어요.\n" + ex.GetBaseException().Message, "TALVOVO", MessageBoxButton.OK, MessageBoxImage.Exclamation);
         } finally { TryDelete(download); TryDelete(metadataPath); }
     }
 
@@ -151,7 +151,7 @@ internal sealed class LauncherUpdateScene {
     private readonly Button apply;
     private bool ready;
 
-    internal LauncherUpdateScene(System.Windows.Window window) {
+    internal LauncherUpdateScene(Window window) {
         scene = (Grid)window.FindName("LauncherUpdateScene");
         serverBrowser = (FrameworkElement)window.FindName("ServerBrowser");
         serverFooter = (FrameworkElement)window.FindName("ServerFooter");
