@@ -164,7 +164,7 @@ internal sealed class MinecraftLaunch
         }
     }
 
-    private static string Quote(string value)
+    internal static string Quote(string value)
     {
         string escaped = Regex.Replace(value ?? "", "(\\\\*)\"", "$1$1\\\"");
         escaped = Regex.Replace(escaped, "(\\\\+)$", "$1$1");

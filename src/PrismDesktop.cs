@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 /// <summary>Prism이 플레이어 화면 밖에서 게임을 준비하는 Windows 데스크톱이에요.</summary>
@@ -27,7 +26,7 @@ internal sealed class PrismDesktop : IDisposable
     internal Process StartPrism(string executable, string arguments, string workingDirectory)
     {
         if (desktop == IntPtr.Zero) throw new ObjectDisposedException(GetType().Name);
-        ProcessInformation prism = Create(Quote(executable) + " " + arguments, workingDirectory, name, false, CreateSuspended);
+        ProcessInformation prism = Create(MinecraftLaunch.Quote(executable) + " " + arguments, workingDirectory, name, false, CreateSuspended);
         Process process = null;
         try
         {
@@ -85,8 +84,8 @@ internal sealed class PrismDesktop : IDisposable
     /// <summary>Prism의 WrapperCommand로 불려 Java를 플레이어 데스크톱에서 실행하고 종료 코드를 돌려줘요.</summary>
     internal static int RunJava(string[] args)
     {
-        StringBuilder command = new StringBuilder(Quote(args[1]));
-        for (int i = 2; i < args.Length; i++) command.Append(' ').Append(Quote(args[i]));
+        StringBuilder command = new StringBuilder(MinecraftLaunch.Quote(args[1]));
+        for (int i = 2; i < args.Length; i++) command.Append(' ').Append(MinecraftLaunch.Quote(args[i]));
         ProcessInformation java = Create(command.ToString(), null, "winsta0\\default", true, 0);
         try
         {
@@ -118,12 +117,6 @@ internal sealed class PrismDesktop : IDisposable
                 IntPtr.Zero, directory, ref startup, out created))
             throw new Win32Exception();
         return created;
-    }
-
-    private static string Quote(string value)
-    {
-        string escaped = Regex.Replace(value, "(\\\\*)\"", "$1$1\\\"");
-        return "\"" + Regex.Replace(escaped, "(\\\\+)$", "$1$1") + "\"";
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
